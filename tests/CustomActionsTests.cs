@@ -17,22 +17,30 @@ namespace IXVEVO.Hinch.Server.InstallerConfiguration.Tests
         public void Dispose()
         {
             customActions.RemoveCommandExecute(Port);
-            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
             store.Remove(certificate);
             store.Close();
         }
 
         [Fact]
-        public void BindCertificate_BindsThumbprintToPortAndAddsItToRootStore()
+        public void BindCertificate_BindsThumbprintToPortAndAddsItToPersonalStore()
         {
             CustomActions.BindCertificate(Port, CertificateFilePath, Password);
 
             Assert.Equal(certificate.Thumbprint.ToLower(), customActions.GetBindedCertificate(Port));
-            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false));
             store.Close();
+        }
+
+        [Fact]
+        public void BindCertificate_PortAlreadyBound_Throws()
+        {
+            CustomActions.BindCertificate(Port, CertificateFilePath, Password);
+
+            Assert.Throws<InvalidOperationException>(() => CustomActions.BindCertificate(Port, CertificateFilePath, Password));
         }
 
         [Fact]

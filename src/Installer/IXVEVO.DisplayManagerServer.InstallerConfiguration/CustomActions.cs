@@ -30,8 +30,8 @@ namespace IXVEVO.Hinch.Server.InstallerConfiguration
 
         public static void BindCertificate(string portNumber, string certificateFilePath, string password)
         {
-            X509Certificate2 cer = new X509Certificate2(certificateFilePath, password);
-            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            X509Certificate2 cer = new X509Certificate2(certificateFilePath, password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
             store.Add(cer);
             store.Close();
@@ -51,8 +51,13 @@ namespace IXVEVO.Hinch.Server.InstallerConfiguration
             process.StartInfo.Arguments = arguments;
 
             process.Start();
-            process.StandardOutput.ReadToEnd();
+            string result = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException(result.Trim());
+            }
         }
 
         public string GetBindedCertificate(string portNumber)
