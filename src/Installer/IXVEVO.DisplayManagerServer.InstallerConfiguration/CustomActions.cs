@@ -15,7 +15,7 @@ namespace IXVEVO.Hinch.Server.InstallerConfiguration
 
         public const char LF = '\n';
         public const char CR = '\r';
-        public const char Column = ':';
+        public const char Colon = ':';
         public const string PortBindRemoveCommand = "http delete sslcert ipport=0.0.0.0:";
         public const string CertificateHashKey = "Certificate Hash";
 
@@ -103,7 +103,7 @@ namespace IXVEVO.Hinch.Server.InstallerConfiguration
                     {
                         if (certificate.ToLower().Contains(CertificateHashKey.ToLower()))
                         {
-                            string[] certificateHashArray = certificate.Split(Column);
+                            string[] certificateHashArray = certificate.Split(Colon);
                             if (certificateHashArray.Length > 1)
                             {
                                 certificateHash = certificateHashArray[1].Trim().ToLower();
