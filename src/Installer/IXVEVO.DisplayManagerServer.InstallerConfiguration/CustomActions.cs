@@ -86,24 +86,24 @@ namespace IXVEVO.Hinch.Server.InstallerConfiguration
 
             if (!string.IsNullOrEmpty(result))
             {
-                string[] certificates = null;
+                string[] lines = null;
                 if (result.Contains(Convert.ToString(LF)))
                 {
                     result = result.Replace(CR, ' ');
-                    certificates = result.Split(LF);
+                    lines = result.Split(LF);
                 }
                 else if (result.Contains(Convert.ToString(CR)))
                 {
-                    certificates = result.Split(CR);
+                    lines = result.Split(CR);
                 }
 
-                if (certificates != null)
+                if (lines != null)
                 {
-                    foreach (var certificate in certificates)
+                    foreach (var line in lines)
                     {
-                        if (certificate.ToLower().Contains(CertificateHashKey.ToLower()))
+                        if (line.ToLower().Contains(CertificateHashKey.ToLower()))
                         {
-                            string[] certificateHashArray = certificate.Split(Colon);
+                            string[] certificateHashArray = line.Split(Colon);
                             if (certificateHashArray.Length > 1)
                             {
                                 certificateHash = certificateHashArray[1].Trim().ToLower();
